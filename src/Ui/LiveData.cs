@@ -1,0 +1,26 @@
+/*
+ * Holds the live state that every page receives through Update; Cfg starts as a default Settings,
+ * Status as WatchStatus.None, and a null Muted means no value has been set.
+ */
+using Sentinel.Core;
+using Sentinel.Ui;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Input;
+using Thread = System.Threading.Thread;
+using WpfCursors = System.Windows.Input.Cursors;
+using WpfOrientation = System.Windows.Controls.Orientation;
+
+namespace Sentinel.Ui;
+
+/// <summary>
+/// Live state handed to every page.
+/// </summary>
+public sealed class LiveData
+{
+    public long Now;
+    public WatchStatus Status = WatchStatus.None;
+    public bool? Muted;
+    public Settings Cfg = new();
+    public long Version;
+}
