@@ -174,7 +174,7 @@ public sealed class Watcher {
         if (session is not null && session.Start != entry.Start) {
           // Windows has started a new entry for this app and device, so the one we had has ended
           // without anything for us to go on.
-          _db.CloseSession(session.Id, Math.Clamp(Math.Min(entry.Start, LastSeen(session, now)), session.Start, now), close: true, guessed: false);
+          _db.CloseSession(session.Id, Math.Clamp(Math.Min(entry.Start, LastSeen(session, now)), session.Start, now), guessed: true, paused: false);
           _open.Remove(key);
           session = null;
           changed = true;
@@ -184,15 +184,15 @@ public sealed class Watcher {
           // Max keeps the end from falling before the start, so a stop of 0 becomes the start.
           long end = Math.Max(entry.Stop, entry.Start);
           if (session is not null) {
-            _db.CloseSession(session.Id, end, close: false, guessed: false);
+            _db.CloseSession(session.Id, end, guessed: false, paused: false);
             _open.Remove(key);
             changed = true;
           } else {
             // A use that began and ended between Ticks is inserted whole; a row left open, or
             // whose guessed end differs from Windows' stop, is corrected.
             SessionRow? existing = _db.FindSession(appId, entry.Device, entry.Start);
-            if (existing is null) { _db.InsertSession(appId, entry.Device, entry.Start, end, open: true); changed = true; }
-            else if (existing.Open || (existing.EndGuessed && existing.End != end)) { _db.CloseSession(existing.Id, end, close: false, guessed: false); changed = true; }
+            if (existing is null) { _db.InsertSession(appId, entry.Device, entry.Start, end, imported: true); changed = true; }
+            else if (existing.Open || (existing.EndGuessed && existing.End != end)) { _db.CloseSession(existing.Id, end, guessed: false, paused: false); changed = true; }
           }
           // A finished entry needs no process check.
           _missing.Remove(key);
@@ -212,13 +212,13 @@ public sealed class Watcher {
           if (_missing.TryGetValue(key, out var gone) && gone.start == entry.Start) {
             if (gone.checks >= 2 && session is not null) {
               // The end is taken as 10 s before now, but not before the session's start.
-              _db.CloseSession(session.Id, Math.Max(session.Start, now - 10000), close: true, guessed: false);
+              _db.CloseSession(session.Id, Math.Max(session.Start, now - 10000), guessed: true, paused: false);
               _open.Remove(key);
               changed = true;
             } else if (gone.checks >= 2 && _db.FindSession(appId, entry.Device, entry.Start) is null) {
               // This use ran in an earlier run, before its end could be recorded.
-              var lost = _db.InsertSession(appId, entry.Device, entry.Start, entry.Start, open: true);
-              _db.CloseSession(lost.Id, entry.Start, close: true, guessed: false);
+              var lost = _db.InsertSession(appId, entry.Device, entry.Start, entry.Start, imported: true);
+              _db.CloseSession(lost.Id, entry.Start, guessed: true, paused: false);
               changed = true;
             }
             // After two checks the entry is always skipped. Before that, only an entry with no
@@ -234,7 +234,7 @@ public sealed class Watcher {
           // uses.
           bool firstEver = existing is null && entry.Device != 2 && _db.PriorUses(appId) == 0;
 
-          if (existing is null) session = _db.InsertSession(appId, entry.Device, entry.Start, 0, open: false);
+          if (existing is null) session = _db.InsertSession(appId, entry.Device, entry.Start, 0, imported: false);
           else {
             // An open or paused row is resumed: reopened if closed, and its end, guessed and
             // paused fields are cleared in memory.
@@ -273,7 +273,7 @@ public sealed class Watcher {
       // A use whose entry disappeared was cleaned out by Windows, and its end cannot be known.
       foreach (var gone in _open.Keys.Where(k => !stillThere.Contains(k)).ToList()) {
         // Ends at last seen, but not before the start.
-        _db.CloseSession(_open[gone].Id, Math.Max(_open[gone].Start, LastSeen(_open[gone], now)), close: true, guessed: false);
+        _db.CloseSession(_open[gone].Id, Math.Max(_open[gone].Start, LastSeen(_open[gone], now)), guessed: true, paused: false);
         _open.Remove(gone);
         changed = true;
       }
@@ -310,7 +310,7 @@ public sealed class Watcher {
         var (older, newer) = existing.Start < open.Start ? (existing, open) : (open, existing);
         // The older one ends at its adopted time, clamped between its start and the newer start:
         // start 100, adopted 900, newer start 700 gives 700.
-        _db.CloseSession(older.Id, Math.Clamp(_adopted[older.Id], older.Start, newer.Start), close: true, guessed: false);
+        _db.CloseSession(older.Id, Math.Clamp(_adopted[older.Id], older.Start, newer.Start), guessed: true, paused: false);
         _open[key] = newer;
       } else _open[key] = open;
     }

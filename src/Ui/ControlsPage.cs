@@ -31,9 +31,9 @@ public sealed class ControlsPage : PageBase
 
     public ControlsPage()
     {
-        _muteState = Kit.T("", 20, weight: true);
+        _muteState = Kit.T("", 20, bold: true);
         _hotkeyNote = Kit.T("", 12.5, Kit.Dim, wrap: true);
-        _cameraState = Kit.T("", 13.5, weight: true, wrap: true);
+        _cameraState = Kit.T("", 13.5, bold: true, wrap: true);
         _cameraNote = Kit.T("", 12.5, Kit.Dim, wrap: true);
         _muteButton = new Button { MinWidth = 170 };
         _cameraButton = new Button { MinWidth = 170 };
@@ -44,15 +44,15 @@ public sealed class ControlsPage : PageBase
 
         _muteButton.Click += (_, _) => App.ToggleMute();
         _cameraButton.Click += (_, _) => App.SwitchCameras(_allOff);
-        _mods.SetOptions(Mods.Select(m => (m.Item1, (System.Windows.Media.Brush?)null)));
-        _key.SetOptions(Keys.Select(k => (k.Item1, (System.Windows.Media.Brush?)null)));
+        _mods.SetOptions(Mods.Select(m => (m.Item1, (System.Windows.Media.Brush?)null)), 0);
+        _key.SetOptions(Keys.Select(k => (k.Item1, (System.Windows.Media.Brush?)null)), 0);
         _mods.Picked += _ => SaveHotkey();
         _key.Picked += _ => SaveHotkey();
         _hotkeyOn.Click += (_, _) => SaveHotkey();
         static Button Settings(string text, string page) => Kit.Btn(text, () => Kit.Open("ms-settings:" + page));
 
         Content = Kit.Stack(14,
-            Kit.Titled("Microphone", Kit.Stack(12, Kit.Row(14, new[] { 2, 1 }, _muteState, _muteButton),
+            Kit.Titled("Microphone", Kit.Stack(12, Kit.Row(14, new[] { 2.0, 1 }, _muteState, _muteButton),
                 Kit.T("Muting here mutes the default microphone in Windows itself, so it applies to every app at once. " +
                       "The notification-area icon shows the state and its menu has the same switch.", 12.5, Kit.Dim, wrap: true),
                 _hotkeyOn, Kit.Line_(8, "Shortcut", _mods, "+", _key), _hotkeyNote)),

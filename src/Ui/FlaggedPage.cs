@@ -17,7 +17,7 @@ public sealed class FlaggedPage : PageBase
 
     public FlaggedPage()
     {
-        var periods = Kit.Pills((("7 days", 7), ("30 days", 30), ("All time", 0)), _days, v => { _days = v; Reload(); });
+        var periods = Kit.Pills([("7 days", 7), ("30 days", 30), ("All time", 0)], _days, v => { _days = v; Reload(); });
         var link = Kit.Link("Change these in Settings", () => Kit.Navigate?.Invoke("Settings"));
 
         Content = Kit.Stack(14, Kit.Card(Kit.Stack(10, Kit.Line_(14, periods, _count), _rules, link)),

@@ -15,17 +15,17 @@ public sealed class LicencePage : PageBase
 {
 	public override string Title => "Licence";
 
-	private readonly TextBlock _state = Kit.T("", 24, Bold: true), _message = Kit.T("", 13.5, Wrap: true), _detail = Kit.T("", 12.5, Kit.Dim, Wrap: true), _note = Kit.T("", 12.5, Kit.Dim, Wrap: true);
+	private readonly TextBlock _state = Kit.T("", 24, bold: true), _message = Kit.T("", 13.5, wrap: true), _detail = Kit.T("", 12.5, Kit.Dim, wrap: true), _note = Kit.T("", 12.5, Kit.Dim, wrap: true);
 	private readonly TextBox _key = new() { Width = 330, TextAlignment = TextAlignment.Left, CharacterCasing = CharacterCasing.Upper, Margin = new Thickness(0, 0, 10, 0) };
 	private readonly Button _activate = Btn("Activate"), _buy = Btn("Buy a licence"), _check = Btn("Check licence now"), _deactivate = Btn("Deactivate this PC"), _manage = Btn("Manage licence online");
-	private readonly TextBlock _updateText = Kit.T("", 13, Wrap: true);
+	private readonly TextBlock _updateText = Kit.T("", 13, wrap: true);
 	private readonly Button _updateCheck = Btn("Check for updates"), _install = Btn("Download and install");
 	private readonly StackPanel _keyPanel, _ownerPanel;
 	private bool _busy;
 
 	public LicencePage()
 	{
-		_keyPanel = Kit.Stack(12, Kit.T("Enter the licence key from your purchase email to use Sentinel on this PC.", 13, Kit.Dim, Wrap: true),
+		_keyPanel = Kit.Stack(12, Kit.T("Enter the licence key from your purchase email to use Sentinel on this PC.", 13, Kit.Dim, wrap: true),
 			Line(_key, _activate, _buy));
 		_activate.Content = "Enter licence key";
 		_ownerPanel = Kit.Stack(0, Line(_check, _deactivate, _manage));
@@ -41,8 +41,8 @@ public sealed class LicencePage : PageBase
 			Kit.Card(Kit.Stack(8, _state, _message, _detail), 16),
 			Kit.Card(Kit.Stack(12, _keyPanel, _ownerPanel, _note), 16),
 			Kit.Titled("How the licence works", Kit.Stack(10,
-				Kit.T("Sentinel needs a licence. The 14-day trial has everything; when it ends without a licence, Sentinel stops watching and only this page opens. Nothing is deleted: the log stays on this PC and is shown again as soon as a licence is active.", 12.5, Kit.Dim, Wrap: true),
-				Kit.T("A licence is a one-time purchase for one PC and covers every version released in the following 12 months. The version you have keeps working after that.", 12.5, Kit.Dim, Wrap: true))),
+				Kit.T("Sentinel needs a licence. The 14-day trial has everything; when it ends without a licence, Sentinel stops watching and only this page opens. Nothing is deleted: the log stays on this PC and is shown again as soon as a licence is active.", 12.5, Kit.Dim, wrap: true),
+				Kit.T("A licence is a one-time purchase for one PC and covers every version released in the following 12 months. The version you have keeps working after that.", 12.5, Kit.Dim, wrap: true))),
 			Kit.Titled("Updates", Kit.Stack(12, _updateText, Line(_updateCheck, _install))));
 		_updateText.Text = $"You have version {Licensing.Version}.";
 		_install.Visibility = Visibility.Collapsed;
