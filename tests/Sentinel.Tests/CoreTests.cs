@@ -15,6 +15,20 @@ public sealed class CoreTests
     }
 
     [Fact]
+    public void NightWrapsPastMidnightAndLocationIsNeverFlagged()
+    {
+        var cfg = new Settings { NightFrom = 22, NightTo = 6, LongMinutes = 60 };
+        Assert.Equal([true, true, false, false], new[] { 23, 5, 6, 21 }.Select(h => Flags.IsNight(h, cfg)));
+        Assert.False(Flags.IsNight(3, new Settings { NightFrom = 4, NightTo = 4 }));
+
+        var noon = Fmt.Ms(Fmt.Today.AddHours(12));
+        var use = new SessionRow { Device = Device.Mic, Start = noon, End = noon + 7_200_000, Locked = true };
+        Assert.Equal(Flag.Locked | Flag.Long, Flags.Of(use, cfg, noon));
+        use.Device = Device.Location;
+        Assert.Equal(Flag.None, Flags.Of(use, cfg, noon));
+    }
+
+    [Fact]
     public void WhenNamesTodayAndYesterday()
     {
         Assert.Equal("Today 14:05", Fmt.When(Fmt.Ms(Fmt.Today.AddHours(14).AddMinutes(5))));

@@ -127,6 +127,55 @@ public sealed class WatcherTests : IDisposable
     }
 
     [Fact]
+    public void ErasedHistoryIsReadAgainAfterForget()
+    {
+        Entry("microphone", Program, _start, 0);
+        _watcher.Tick();
+        _db.DeleteHistory();
+        _watcher.Forget();
+        _watcher.Tick();
+        Assert.True(Only().Open);
+        Assert.Equal(_start, Only().Start);
+    }
+
+    [Fact]
+    public void ExportWritesEachSessionWithItsFlagsAndNote()
+    {
+        Entry("microphone", Program, _start, 0);
+        _watcher.SetLocked(true);
+        _watcher.Tick();
+        var file = Path.Combine(_home, "log.csv");
+        Assert.Equal(1, Export.Sessions(_db, 0, long.MaxValue, file));
+        var lines = File.ReadAllLines(file);
+        Assert.Equal(2, lines.Length);
+        Assert.StartsWith(Fmt.Local(_start).ToString("yyyy-MM-dd HH:mm:ss") + ",,", lines[1]);
+        Assert.Contains("PC locked", lines[1]);
+        Assert.EndsWith("\"Still in use when exported\"", lines[1]);
+    }
+
+    [Fact]
+    public void DemoDataHasAFileOfItsOwnAndIsSeededOnce()
+    {
+        var real = Paths.DbFile;
+        Demo.Enabled = true;
+        try
+        {
+            Assert.NotEqual(real, Paths.DbFile);
+            using var demo = new Db();
+            DemoData.SeedIfEmpty(demo);
+            var seeded = demo.SessionStats().count;
+            Assert.True(seeded > 0);
+            DemoData.SeedIfEmpty(demo);
+            Assert.Equal(seeded, demo.SessionStats().count);
+        }
+        finally
+        {
+            Demo.Enabled = false;
+        }
+        Assert.Empty(_db.Sessions(0, long.MaxValue));
+    }
+
+    [Fact]
     public void ConsentStoreReadsFileTimesAndNames()
     {
         Entry("webcam", "Microsoft.WindowsCamera_8wekyb3d8bbwe", _start, 0, packaged: true);
