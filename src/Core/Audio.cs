@@ -55,12 +55,8 @@ public static class Audio
             try
             {
                 using var enumerator = new MMDeviceEnumerator();
-                if (!enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Console))
-                {
-                    return null;
-                }
-                using var mic = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
-                return mic.AudioEndpointVolume.Mute;
+                using var mic = DefaultMic(enumerator);
+                return mic?.AudioEndpointVolume.Mute;
             }
             catch
             {
@@ -75,18 +71,21 @@ public static class Audio
         try
         {
             using var enumerator = new MMDeviceEnumerator();
-            if (!enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Console))
+            using var mic = DefaultMic(enumerator);
+            if (mic is not null)
             {
-                return;
+                mic.AudioEndpointVolume.Mute = muted;
             }
-            using var mic = enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console);
-            mic.AudioEndpointVolume.Mute = muted;
         }
         catch (Exception e)
         {
             Log.Write("Switching the microphone's mute: " + e.Message);
         }
     }
+
+    /// <summary>The default microphone; null when there is none.</summary>
+    static MMDevice? DefaultMic(MMDeviceEnumerator enumerator) => enumerator.HasDefaultAudioEndpoint(DataFlow.Capture, Role.Console)
+        ? enumerator.GetDefaultAudioEndpoint(DataFlow.Capture, Role.Console) : null;
 
     /// <summary>A process's package family, else its program's path lower-cased; null when the process can't be opened.</summary>
     static string? Key(uint pid)
