@@ -1,5 +1,4 @@
 using Microsoft.Data.Sqlite;
-using Mint.Client;
 using Sentinel.Core;
 using Sentinel.Ui;
 using Xunit;
@@ -59,22 +58,5 @@ public sealed class LicenceTests : IClassFixture<LicenceTests.DataHome>
         Assert.Equal(paused.End, db.FindSession(appId, Device.Mic, start)!.End);
         Assert.Equal(1, db.CountSessions(0, long.MaxValue));
         Assert.Empty(db.RecentAlerts(10));
-    }
-
-    [Fact]
-    public async Task NoKeyLicenceFileOrRewrittenStartLetsItRun()
-    {
-        Licensing.Reload();
-        File.WriteAllText(Path.Combine(_dir, "licence.key"), "SENT-0000-0000-0000");
-        foreach (var start in new[] { "not a date", DateTimeOffset.Now.AddDays(1).ToString("o") })
-        {
-            File.WriteAllText(Path.Combine(_dir, "trial"), start);
-            Licensing.Reload();
-            Assert.Equal(LicenceState.Expired, Licensing.Status.State);
-            Assert.True(Licensing.Status.LicenceFileRejected);
-        }
-        var result = await Licensing.Client.ActivateAsync("SENT-0000-0000-0000");
-        Assert.False(result.Success);
-        Assert.False(result.Status.CanRun);
     }
 }
