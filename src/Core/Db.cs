@@ -306,7 +306,7 @@ public sealed class Db : IDisposable
 
 	// ---- alerts ----
 
-	/// <summary>Queue one, unless that rule is already waiting to be shown.</summary>
+	/// <summary>Queue one, unless one with that key was queued before, shown or not: each key carries its session or app id, so it fires once.</summary>
 	public bool AddAlert(string key, string title, string message)
 	{
 		lock (_gate)

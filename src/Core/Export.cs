@@ -42,7 +42,7 @@ public static class Export
 				Text(a?.Publisher),
 				a is null ? "" : a.Signed ? "Yes" : "No",
 				a is null ? "" : Trust.Names[a.Trust],
-				Text(a?.Path ?? a?.Key),
+				Text(a?.Path is null or "" ? a?.Key : a.Path),
 				Text(Flags.Text(Flags.Of(r, s, now))),
 				Text(note)));
 			w.Write("\r\n");

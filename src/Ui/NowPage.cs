@@ -101,12 +101,13 @@ public sealed class NowPage : PageBase
         if (d.Version != _version)
         {
             _version = d.Version;
-            Load(() => (App.Data.Apps(), App.Data.Sessions(0, long.MaxValue, -1, 0, 8)), r =>
+            // With location off, as many more as there are location uses, so eight others remain after the filter.
+            Load(() => (App.Data.Apps(), App.Data.Sessions(0, long.MaxValue, -1, 0, 8 + (_location ? 0 : (int)App.Data.CountSessions(0, long.MaxValue, 2)))), r =>
             {
                 _apps = r.Item1;
                 foreach (var p in _cards) p.Shown = "";
                 _recent.SetRows(r.Item2
-                    .Where(s => _location || s.Device != 2)
+                    .Where(s => _location || s.Device != 2).Take(8)
                     .Select(s => new object[]
                     {
                         Cells.AppName(_apps.GetValueOrDefault(s.AppId)), Cells.Dev(s.Device),
