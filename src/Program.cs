@@ -2,7 +2,6 @@
  * The start: --demo shows demonstration data; the exit code is NeedsLicence when Sentinel closes while its licence
  * does not let it run.
  */
-using Microsoft.Win32;
 using Sentinel.Core;
 using Sentinel.Ui;
 

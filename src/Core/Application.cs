@@ -8,16 +8,7 @@
  * them.
  */
 using Microsoft.Win32;
-using Sentinel.Core;
-using Sentinel.Ui;
 using System.Diagnostics;
-using System.IO;
-using System.Runtime.InteropServices;
-using System.Text.Json;
-using System.Threading;
-using System.Windows;
-using System.Windows.Media;
-using Thread = System.Threading.Thread;
 
 namespace Sentinel.Core;
 

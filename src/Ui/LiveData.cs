@@ -3,13 +3,6 @@
  * Status as WatchStatus.None, and a null Muted means no value has been set.
  */
 using Sentinel.Core;
-using Sentinel.Ui;
-using System.Windows;
-using System.Windows.Controls;
-using System.Windows.Input;
-using Thread = System.Threading.Thread;
-using WpfCursors = System.Windows.Input.Cursors;
-using WpfOrientation = System.Windows.Controls.Orientation;
 
 namespace Sentinel.Ui;
 

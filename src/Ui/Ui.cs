@@ -9,11 +9,9 @@ using Sentinel.Core;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
-using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
 using WpfCursors = System.Windows.Input.Cursors;
-using WpfOrientation = System.Windows.Controls.Orientation;
 
 namespace Sentinel.Ui;
 
