@@ -111,7 +111,7 @@ public sealed record ActiveUse(int Device, long AppId, long Start, long SessionI
 
 public sealed record WatchStatus(string State, IReadOnlyList<ActiveUse> Active, bool PcLocked, long IdleMs, long LastChange)
 {
-	public static readonly WatchStatus None = new("starting", [], false, 0, 0);
+	public static readonly WatchStatus None = new(WatchState.Starting, [], false, 0, 0);
 
 	public bool InUse(int device) => Active.Any(a => a.Device == device);
 }

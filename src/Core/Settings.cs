@@ -15,7 +15,7 @@ public sealed class Settings
 	public bool IndicatorOn { get; set; } = true;
 	public int IndicatorCorner { get; set; } = 1;
 	public bool HotkeyOn { get; set; } = true;
-	public int HotkeyMods { get; set; } = 3;
+	public int HotkeyMods { get; set; } = Native.MOD_CONTROL | Native.MOD_ALT;
 	public int HotkeyKey { get; set; } = 77;
 	public string Theme { get; set; } = "system";
 }

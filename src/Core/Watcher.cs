@@ -201,7 +201,7 @@ public sealed class Watcher {
 
         // Windows can leave an entry reading "in use" after the program using it has gone,
         // so it has to be checked against the processes that are actually there.
-        if (!entry.Packaged && entry.Device != 2) {
+        if (!entry.Packaged && entry.Device != Device.Location) {
           if (checkProcesses) {
             // The count goes on only while the entry start stays the same; a new start resets it
             // to 1, and a running process clears it. Two checks 10 s apart that both find no
@@ -230,9 +230,9 @@ public sealed class Watcher {
         if (session is null) {
           SessionRow? existing = _db.FindSession(appId, entry.Device, entry.Start);
           if (existing is not null && !existing.Open && !existing.Paused) continue; // It has been recorded and finished already.
-          // First use needs a brand-new row for a non-device-2 entry and an app with no prior
+          // First use needs a brand-new row for a non-location entry and an app with no prior
           // uses.
-          bool firstEver = existing is null && entry.Device != 2 && _db.PriorUses(appId) == 0;
+          bool firstEver = existing is null && entry.Device != Device.Location && _db.PriorUses(appId) == 0;
 
           if (existing is null) session = _db.InsertSession(appId, entry.Device, entry.Start, 0, imported: false);
           else {
@@ -258,7 +258,7 @@ public sealed class Watcher {
         // LastSeen falls back to now.
         if (touch || now - _touchedAt > 30000) { _db.TouchSession(session); _adopted.Remove(session.Id); }
 
-        if (entry.Device != 2) {
+        if (entry.Device != Device.Location) {
           // Alert keys carry the session id, so each session has its own away and long key.
           if (away && cfg.AlertAway) changed |= Alert($"away:{session.Id}", session, cfg, _locked ? "while the PC is locked" : "with nobody at the PC for " + Fmt.Minutes(cfg.IdleMinutes));
           // Long means started over LongMinutes ago: 60 minutes is 3600000 ms.
@@ -279,15 +279,15 @@ public sealed class Watcher {
       }
 
       // Whether each active app is actually capturing; only checked while the microphone is in use somewhere.
-      HashSet<string>? capturing = _open.Keys.Any(k => k.dev == 0) ? Audio.CapturingApps() : null;
+      HashSet<string>? capturing = _open.Keys.Any(k => k.dev == Device.Mic) ? Audio.CapturingApps() : null;
       // Reverse map from app id to key, to match the names of capturing apps.
       var keys = _appIds.ToDictionary(p => p.Value, p => p.Key);
-      // Sorted by start; the capturing flag is true only for device 0 uses whose app key is in the
+      // Sorted by start; the capturing flag is true only for microphone uses whose app key is in the
       // capture set.
       var list = _open.Values
         .OrderBy(s => s.Start)
         .Select(s => new ActiveUse(s.Device, s.AppId, s.Start, s.Id,
-          s.Device == 0 && capturing is not null && keys.TryGetValue(s.AppId, out string? k) && capturing.Contains(k)))
+          s.Device == Device.Mic && capturing is not null && keys.TryGetValue(s.AppId, out string? k) && capturing.Contains(k)))
         .ToList();
       // LastChange moves only on a Tick that changed something.
       _status = new(WatchState.Watching, list, _locked, idleMs, changed ? now : _status.LastChange);
@@ -335,17 +335,17 @@ public sealed class Watcher {
   }
 
   /// <summary>
-  /// Logs every start, but device 2 gets no alerts; first use takes precedence over the untrusted
-  /// alert, which fires at trust 2.
+  /// Logs every start, but location gets no alerts; first use takes precedence over the untrusted
+  /// alert, which fires at Not trusted.
   /// </summary>
   private void Started(SessionRow s, bool first, Settings cfg) {
     string device = Device.Names[s.Device].ToLowerInvariant();
     Log.Write($"{Describe(s.AppId)} started using the {device}.");
-    if (s.Device == 2) return;
+    if (s.Device == Device.Location) return;
 
     int trust = _db.TrustOf(s.AppId);
     if (first && cfg.AlertFirstUse) Alert($"first:{s.AppId}", s, cfg, "for the first time");
-    else if (trust == 2 && cfg.AlertUntrusted) Alert($"untrusted:{s.Id}", s, cfg, "and is marked Not trusted");
+    else if (trust == Trust.Untrusted && cfg.AlertUntrusted) Alert($"untrusted:{s.Id}", s, cfg, "and is marked Not trusted");
   }
 
   /// <summary>
@@ -359,7 +359,7 @@ public sealed class Watcher {
   /// </summary>
   private bool Alert(string key, SessionRow s, Settings cfg, string how) {
     string device = Device.Names[s.Device].ToLowerInvariant();
-    string app = Describe((s.AppId));
+    string app = Describe(s.AppId);
     string title = key.Split(':')[0] switch {
       "first" => "New app using the " + device,
       "untrusted" => "Not trusted app using the " + device,

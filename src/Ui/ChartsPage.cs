@@ -56,7 +56,7 @@ public sealed class ChartsPage : PageBase
             var apps = App.Data.Apps();
 
             var totals = new double[days][];
-            for (var i = 0; i < days; i++) totals[i] = new double[3];
+            for (var i = 0; i < days; i++) totals[i] = new double[Device.Count];
             foreach (var s in App.Data.Sessions(from, to, -1, 0, int.MaxValue))
             {
                 var a = Math.Max(s.Start, from);
@@ -81,7 +81,7 @@ public sealed class ChartsPage : PageBase
         },
         r =>
         {
-            var devices = location ? new[] { 0, 1, 2 } : new[] { 0, 1 };
+            var devices = location ? new[] { Device.Mic, Device.Camera, Device.Location } : new[] { Device.Mic, Device.Camera };
             var labels = Enumerable.Range(0, days).Select(i => Fmt.Local(r.from + i * 86_400_000L).ToString("d MMM")).ToArray();
             var hover = Enumerable.Range(0, days).Select(i => Fmt.Local(r.from + i * 86_400_000L).ToString("dddd d MMMM")).ToArray();
             _daily.Set(labels, hover, [.. r.totals.Select(t => devices.Select(d => t[d]).ToArray())],

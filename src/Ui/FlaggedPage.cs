@@ -55,7 +55,7 @@ public sealed class FlaggedPage : PageBase
             _list.SetRows(r.flagged.Take(400).Select(x =>
             {
                 var app = r.Item2.GetValueOrDefault(x.s.AppId);
-                return new object[] { Cells.AppName(app), Cells.TrustTag(app?.Trust ?? 0), Cells.Dev(x.s.Device), Fmt.Local(x.s.Start).ToString("ddd d MMM yyyy, HH:mm"),
+                return new object[] { Cells.AppName(app), Cells.TrustTag(app?.Trust ?? Trust.Review), Cells.Dev(x.s.Device), Fmt.Local(x.s.Start).ToString("ddd d MMM yyyy, HH:mm"),
                                       Cells.Duration(x.s, r.now), Kit.T(Flags.Text(x.f), 12.5, Kit.Watch, wrap: true) };
             }).ToList(), "Nothing flagged in this period.");
         });

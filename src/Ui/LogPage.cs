@@ -173,10 +173,10 @@ public sealed class AppsPage : PageBase
         {
             var rows = r.Item1.Values.Where(a => r.Item2.ContainsKey(a.Id)).ToList();
             _summary.Text = rows.Count == 0 ? "No app has used the microphone, camera or location yet."
-                : $"{rows.Count} app{(rows.Count == 1 ? "" : "s")}: {rows.Count(a => a.Trust == 0)} to review, {rows.Count(a => a.Trust == 1)} trusted, {rows.Count(a => a.Trust == 2)} not trusted.";
+                : $"{rows.Count} app{(rows.Count == 1 ? "" : "s")}: {rows.Count(a => a.Trust == Trust.Review)} to review, {rows.Count(a => a.Trust == Trust.Trusted)} trusted, {rows.Count(a => a.Trust == Trust.Untrusted)} not trusted.";
 
             _list.Children.Clear();
-            foreach (var a in rows.Where(a => _show < 0 || a.Trust == _show).OrderBy(a => a.Trust != 0).ThenByDescending(a => r.Item2[a.Id].Last))
+            foreach (var a in rows.Where(a => _show < 0 || a.Trust == _show).OrderBy(a => a.Trust != Trust.Review).ThenByDescending(a => r.Item2[a.Id].Last))
             {
                 var card = AppCard(a, r.Item2[a.Id]);
                 card.Margin = new Thickness(0, 0, 0, 10);
@@ -197,7 +197,7 @@ public sealed class AppsPage : PageBase
             tags.Children.Add(tag);
         }
         Tag(a.Packaged ? "Store app" : a.Signed ? "Signed" : "Not signed", a.Packaged || a.Signed ? Kit.Good : Kit.Bad);
-        for (var d = 0; d < 3; d++)
+        for (var d = 0; d < Device.Count; d++)
             if (u.Sessions[d] > 0) Tag(Device.Names[d], Kit.DevBrush[d]);
         if (a.IsBrowser) Tag("Browser: website not known", Kit.Grey);
 
@@ -224,7 +224,7 @@ public sealed class AppsPage : PageBase
         head.Children.Add(picker);
         head.Children.Add(text);
 
-        var devices = string.Join(", ", Enumerable.Range(0, 3).Where(d => u.Sessions[d] > 0).Select(d => $"{Device.Names[d].ToLowerInvariant()} {u.Sessions[d]}"));
+        var devices = string.Join(", ", Enumerable.Range(0, Device.Count).Where(d => u.Sessions[d] > 0).Select(d => $"{Device.Names[d].ToLowerInvariant()} {u.Sessions[d]}"));
         var stats = Kit.Row(14, [1.2, 1.2, 1, 1],
             NewStat("First use", Fmt.When(u.First)), NewStat("Last use", Fmt.When(u.Last)),
             NewStat("Sessions", u.TotalSessions.ToString("N0"), u.TotalSessions > 0 && devices.Contains(',') ? devices : null),

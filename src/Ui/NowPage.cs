@@ -101,12 +101,12 @@ public sealed class NowPage : PageBase
         {
             _version = d.Version;
             // With location off, as many more as there are location uses, so eight others remain after the filter.
-            Load(() => (App.Data.Apps(), App.Data.Sessions(0, long.MaxValue, -1, 0, 8 + (_location ? 0 : (int)App.Data.CountSessions(0, long.MaxValue, 2)))), r =>
+            Load(() => (App.Data.Apps(), App.Data.Sessions(0, long.MaxValue, -1, 0, 8 + (_location ? 0 : (int)App.Data.CountSessions(0, long.MaxValue, Core.Device.Location)))), r =>
             {
                 _apps = r.Item1;
                 foreach (var p in _cards) p.Shown = "";
                 _recent.SetRows(r.Item2
-                    .Where(s => _location || s.Device != 2).Take(8)
+                    .Where(s => _location || s.Device != Core.Device.Location).Take(8)
                     .Select(s => new object[]
                     {
                         Cells.AppName(_apps.GetValueOrDefault(s.AppId)), Cells.Dev(s.Device),
@@ -122,7 +122,7 @@ public sealed class NowPage : PageBase
     /// once a second tick only rewrites how long each use has been running.</summary>
     void Render(LiveData d)
     {
-        for (var device = 0; device < 3; device++)
+        for (var device = 0; device < Core.Device.Count; device++)
         {
             var card = _cards[device];
             var uses = d.Status.Active.Where(a => a.Device == device).ToList();
@@ -131,7 +131,7 @@ public sealed class NowPage : PageBase
             card.State.Foreground = inUse ? Kit.DevBrush[device] : Kit.Fg;
             card.Sub.Text = inUse
                 ? uses.Count == 1 ? "1 app is using it right now." : $"{uses.Count} apps are using it right now."
-                : d.Status.State == "watching" ? "Nothing is using it." : "";
+                : d.Status.State == Core.WatchState.Watching ? "Nothing is using it." : "";
 
             var key = string.Join(",", uses.Select(u => $"{u.SessionId}:{u.ConfirmedByAudio}"));
             if (key != card.Shown)
@@ -153,7 +153,7 @@ public sealed class NowPage : PageBase
                     var icon = Kit.Icon(app, 28);
                     DockPanel.SetDock(icon, Dock.Left);
                     row.Children.Add(icon);
-                    var trust = Cells.TrustTag(app?.Trust ?? 0);
+                    var trust = Cells.TrustTag(app?.Trust ?? Core.Trust.Review);
                     trust.Margin = new Thickness(8, 0, 0, 0);
                     DockPanel.SetDock(trust, Dock.Right);
                     row.Children.Add(trust);
@@ -188,11 +188,11 @@ public sealed class NowPage : PageBase
 
         _watching.Text = d.Status.State switch
         {
-            "watching" => "Sentinel reads Windows' own record of which app is using each device and is told the moment it changes. It never opens the microphone or camera itself and never records anything."
+            Core.WatchState.Watching => "Sentinel reads Windows' own record of which app is using each device and is told the moment it changes. It never opens the microphone or camera itself and never records anything."
                 + (Core.Paths.StoreIsStandIn ? "  (Development copy: reading a stand-in record, not the real one.)" : ""),
-            "demo" => "Demonstration data. Nothing is being watched.",
-            "viewing" => "Another copy of Sentinel is doing the watching; this one only shows the log.",
-            "unlicensed" => "Sentinel has stopped watching: it needs a licence.",
+            Core.WatchState.Demo => "Demonstration data. Nothing is being watched.",
+            Core.WatchState.Viewing => "Another copy of Sentinel is doing the watching; this one only shows the log.",
+            Core.WatchState.Unlicensed => "Sentinel has stopped watching: it needs a licence.",
             _ => "Starting…"
         };
     }
