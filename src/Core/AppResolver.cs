@@ -127,7 +127,7 @@ public static class AppResolver
             g.DrawImage(source, new System.Drawing.Rectangle(0, 0, 32, 32));
         }
 
-        using var memory = new System.IO.MemoryStream();
+        using var memory = new MemoryStream();
         bmp.Save(memory, System.Drawing.Imaging.ImageFormat.Png);
         return memory.ToArray();
     }

@@ -5,7 +5,7 @@ public static class DemoData
 {
 	public static void SeedIfEmpty(Db db)
 	{
-		if (db.SessionStats().Item1 > 0) return;
+		if (db.SessionStats().count > 0) return;
 
 		var rnd = new Random(51);
 		(string Key, string Name, string Publisher, bool Signed, int Trust, int[] Devices, int DaysPerWeek, int Minutes)[] apps =

@@ -95,8 +95,8 @@ public sealed class ChartsPage : PageBase
                 _legend.Children.Add(item);
             }
 
-            var blocks = r.Item2.Where(b => devices.Contains(b.Device)).ToList();
-            _timeline.Set(blocks, devices, r.Item4, r.now);
+            var blocks = r.blocks.Where(b => devices.Contains(b.Device)).ToList();
+            _timeline.Set(blocks, devices, r.d0, r.now);
             _dayNote.Text = blocks.Count == 0 ? "Nothing used these devices on this day."
                 : $"{blocks.Count} session{(blocks.Count == 1 ? "" : "s")} on this day. Point at a block to see the app. A line along the top edge marks a flagged session.";
         });

@@ -215,7 +215,7 @@ public sealed class AppsPage : PageBase
         };
         picker.VerticalAlignment = VerticalAlignment.Top;
 
-        var icon = Kit.Icon(a, 40)!;
+        var icon = Kit.Icon(a, 40);
         icon.VerticalAlignment = VerticalAlignment.Top;
         var head = new DockPanel();
         DockPanel.SetDock(icon, Dock.Left);

@@ -14,12 +14,12 @@ public sealed class StackedBars : Chart
 	private string[] _labels = [];
 	private string[] _tips = [];
 	private double[][] _values = [];
-	private System.Windows.Media.Brush[] _brushes = [];
+	private Brush[] _brushes = [];
 	private string[] _names = [];
 
 	public StackedBars() => Height = 220;
 
-	public void Set(string[] labels, string[] tips, double[][] values, System.Windows.Media.Brush[] brushes, string[] names)
+	public void Set(string[] labels, string[] tips, double[][] values, Brush[] brushes, string[] names)
 	{
 		_labels = labels;
 		_tips = tips;

@@ -98,7 +98,7 @@ public sealed class Picker : Border
 
             var label = Kit.T(_options[i].Text, 12.5);
 
-            var row = new StackPanel { Orientation = System.Windows.Controls.Orientation.Horizontal };
+            var row = new StackPanel { Orientation = Orientation.Horizontal };
             var swatch = _options[i].Swatch;
             if (swatch is not null)
             {
