@@ -4,10 +4,10 @@ using Sentinel.Core;
 
 namespace Sentinel.Ui;
 
-/// <summary>Today's activity as one row of blocks per device on a shared clock axis, short appearances marked, hover for detail.</summary>
+/// <summary>A day's activity as one row of blocks per device on a shared clock axis, flagged uses marked, hover for detail.</summary>
 public sealed class DayTimeline : Chart
 {
-	/// <summary>A device opening or closing its microphone or camera.</summary>
+	/// <summary>One use of a device by an app, clipped to the day.</summary>
 	public sealed record Block(int Device, long Start, long End, string App, bool Flagged);
 
 	private List<Block> _blocks = [];
